@@ -166,6 +166,7 @@ namespace NationalInstruments.Skyline.SkylineService
                                 // already exited and we tried anyway
                             }
                         }
+                        _process.Dispose();
                     }
                 }
             }

@@ -51,7 +51,7 @@ namespace NationalInstruments.Skyline.SkylineService.ExecutableLauncher.Core
                 // TransitionInProgress status.
                 if (response.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable)
                 {
-                    if (upResponse.Status == nameof(ServiceState.TransitionInProgress))
+                    if (upResponse?.Status == nameof(ServiceState.TransitionInProgress))
                     {
                         return true;
                     }
