@@ -117,8 +117,7 @@ namespace NationalInstruments.Skyline.SkylineService.ExecutableLauncher.Core
         private static string GetEnvironmentVariableName(string prefix, string configurationKey)
         {
             var environmentVariableSuffix = configurationKey.Replace('.', '_').ToUpperInvariant();
-            var environmentVariableName = prefix + environmentVariableSuffix;
-            return environmentVariableName;
+            return prefix + environmentVariableSuffix;
         }
 
         private void SetEnvironmentVariablesForAmqpConnection()
